@@ -8,7 +8,6 @@ using System;
 using System.IO.Compression;
 using System.Windows.Forms;
 using System.Windows.Interop;
-using NuGet;
 using Squirrel;
 
 namespace Desktop

@@ -17,11 +17,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Shell;
-using Win32;
+using static Desktop.Win32;
 
 using CefSharp;
 using CefSharp.WinForms;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
@@ -1329,7 +1329,7 @@ namespace Desktop {
 
         public void SetForegroundObject(string id, string title) {
             // Only thread IDs with a title are recorded.
-            if (id == null || title == null || Ids.GetType(id) != IdType.Thread) {
+            if (id == null || title == null || Ids.GetType(id) != Ids.THREAD) {
                 return;
             }
             var idsToKeep = new List<string>();

@@ -22,15 +22,15 @@ namespace Desktop
         [PermissionSetAttribute(SecurityAction.Demand, Name = "FullTrust")]
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == Win32.WM_ACTIVATE_QUIP)
+            if (m.Msg == Win32.WM_ACTIVATE_JALTETRA)
             {
                 ApplicationController.Instance.Activate();
             }
-            else if (m.Msg == Win32.WM_EXIT_QUIP)
+            else if (m.Msg == Win32.WM_EXIT_JALTETRA)
             {
                 ApplicationController.Instance.Exit();
             }
-            else if (m.Msg == Win32.WM_CRASH_QUIP && Build.IsDevBuild())
+            else if (m.Msg == Win32.WM_CRASH_JALTETRA && Build.IsDevBuild())
             {
                 // Dev builds only: the crash message raises an unhandled exception on purpose.
                 throw new Exception();

@@ -116,7 +116,7 @@ namespace Desktop
                 Trace("Downloading " + url + " to " + tmpPath + ".");
                 try
                 {
-                    webClient.DownloadFile(url, tmpPath);
+                    webClient.DownloadFile(MangleUrl(url), tmpPath);
                     Trace("Renaming " + tmpPath + " to " + path + ".");
                     File.Move(tmpPath, path);
                 }

@@ -1,5 +1,4 @@
 using CefSharp;
-using MahApps.Metro.Controls.Dialogs;
 using Microsoft.AppCenter.Crashes;
 using System;
 using System.Drawing;
@@ -9,8 +8,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Forms;
-using Desktop.Quip;
-using Desktop.CrossPlatform;
 
 namespace Desktop {
     /// <summary>

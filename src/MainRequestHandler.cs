@@ -9,7 +9,7 @@ namespace Desktop
     /// <summary>
     /// An <see cref="IRequestHandler"/> for the main reading window.
     /// </summary>
-    internal class MainRequestHandler : RequestHandler
+    internal class MainRequestHandler : CefSharp.Handler.RequestHandler
     {
         public LoginDelegate LoginDelegate;
 

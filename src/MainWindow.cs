@@ -14,7 +14,7 @@ using CefSharp.WinForms;
 using Desktop.Handlers;
 using Desktop.Properties;
 using Desktop.WebViewHandlers;
-using Desktop.Win32;
+using static Desktop.Win32;
 
 namespace Desktop
 {
@@ -358,7 +358,7 @@ namespace Desktop
                 // If the syncer can't start, the error goes to the controller and this window
                 // stays as it is.
                 var result = ApplicationController.Instance.InitializeSyncer(user);
-                if (result != ApplicationBridge.InitStatus.Ok)
+                if (result != ApplicationBridge.InitStatus.Okay)
                 {
                     ApplicationController.Instance.HandleSyncerInitError(user, result);
                     return;
@@ -957,7 +957,7 @@ namespace Desktop
 
                     var findItem = new MenuItem(Localization._("Find [menu bar item]"))
                     {
-                        Enabled = ForegroundObjectId != null && Ids.GetType(ForegroundObjectId) == Ids.Type.THREAD,
+                        Enabled = ForegroundObjectId != null && Ids.GetType(ForegroundObjectId) == Ids.THREAD,
                     };
                     submenu.MenuItems.Add(findItem);
 
@@ -1803,7 +1803,7 @@ namespace Desktop
         {
             string folderId = null;
             // When the foreground object is a folder, the new window opens that folder.
-            if (ForegroundObjectId != null && Ids.GetType(ForegroundObjectId) == Ids.Type.FOLDER)
+            if (ForegroundObjectId != null && Ids.GetType(ForegroundObjectId) == Ids.FOLDER)
             {
                 folderId = ForegroundObjectId;
             }

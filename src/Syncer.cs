@@ -63,10 +63,10 @@ namespace Desktop {
 
             // All the init statuses other than success are fatal to the app, so return early
             // with the error instead of attempting to create a syncer.
-            if (initStatus != ApplicationBridge.InitStatus.Success)
+            if (initStatus != ApplicationBridge.InitStatus.Okay)
             {
                 // A database migration failure should clear the Host Override proto file.
-                if (initStatus == ApplicationBridge.InitStatus.DatabaseMigrationFailed) 
+                if (initStatus == ApplicationBridge.InitStatus.MigrationFailed) 
                 {
                     Host.Instance.ClearProto();
                 }
@@ -92,7 +92,7 @@ namespace Desktop {
             // them without null checks.
             NetworkChange.NetworkAvailabilityChanged += NetworkAvailabilityChanged;
             InitializeIndexes();
-            return ApplicationBridge.InitStatus.Success;
+            return ApplicationBridge.InitStatus.Okay;
         }
 
 

@@ -9,13 +9,10 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web;
 using CefSharp;
-using CefSharp.Internals;
-using Desktop.Annotations;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Squirrel.Functional;
 using System.Web.UI;
 using System.Xml.Linq;
 
