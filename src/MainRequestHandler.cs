@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using CefSharp;
 using CefSharp.Handler;
 using Desktop.WebViewHandlers;
+using Desktop.Handlers;
 
 namespace Desktop
 {

@@ -6,6 +6,7 @@ using CefSharp;
 using CefSharp.Handler;
 using Newtonsoft.Json.Linq;
 using Desktop.WebViewHandlers;
+using Desktop.Handlers;
 
 namespace Desktop
 {
