@@ -316,7 +316,7 @@ namespace Desktop {
 
         MainWindow ShowLogin(ShowLoginDelegate setupWindow) {
             Check.MainThread();
-            var window = new MainWindow(null, null, null, false, false, openCopyTemplateDialog: false, null);
+            var window = new MainWindow(null, null, null, false, false, openCopyTemplateDialogOnLoad: false, null);
             if (setupWindow != null) {
                 setupWindow(window);
             }
@@ -801,8 +801,8 @@ namespace Desktop {
             if (_syncers.Count > 1 && window.UserId != null) {
                 foreach (Syncer syncer in _syncers.Values) {
                     if (syncer.User.UserId != window.UserId) {
-                        var serializedLinkedAccountData = syncer.GetLinkedAccountInitializationData(includeThisAccount:false);
-                        window.ToJsMessage(serializedLinkedAccountData, fromBackgroundThread: false);
+                        var serializedLinkedAccountData = syncer.GetLinkedAccountInitializationData(clear:false);
+                        window.ToJsMessage(serializedLinkedAccountData, blocking: false);
                     }
                 }
             }
@@ -814,7 +814,7 @@ namespace Desktop {
             {
                 foreach (var window in OpenWindows) {
                     if (window.UserId == userId) {
-                        window.ToJsMessage(messagePbLiteBase64, fromBackgroundThread: false);
+                        window.ToJsMessage(messagePbLiteBase64, blocking: false);
                     }
                 }
             });
@@ -870,7 +870,7 @@ namespace Desktop {
             {
                 foreach (var window in OpenWindows) {
                     if (window.UserId == userId) {
-                        window.ToJsMessage(messagePbLiteBase64, fromBackgroundThread: false);
+                        window.ToJsMessage(messagePbLiteBase64, blocking: false);
                     }
                 }
             });
@@ -883,7 +883,7 @@ namespace Desktop {
                 foreach (var window in OpenWindows) {
                     // If it's a syncer-less window (in login view), it might not have a USERID.
                     if (window.UserId != null && window.UserId != userId) {
-                        window.ToJsMessage(messagePbLiteBase64, fromBackgroundThread: false);
+                        window.ToJsMessage(messagePbLiteBase64, blocking: false);
                     }
                 }
             });
@@ -1372,7 +1372,7 @@ namespace Desktop {
                             continue;
                         }
                         var syncer = _syncers[openWindow.UserId];
-                        var window = new MainWindow(syncer, openWindow.ObjectId, secretPath: null, openSignalsBell: false, openMole: false, openCopyTemplateDialog: false, null) {
+                        var window = new MainWindow(syncer, openWindow.ObjectId, secretPath: null, openSignalsOnLoad: false, openMoleOnLoad: false, openCopyTemplateDialogOnLoad: false, null) {
                             WindowState = openWindow.State,
                             StartPosition = FormStartPosition.Manual
                         };
