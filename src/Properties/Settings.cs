@@ -103,7 +103,7 @@ namespace Desktop.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("False")]
+        [DefaultSettingValue("True")]
         public bool UseEmbeddedEditor
         {
             get { return (bool)this["UseEmbeddedEditor"]; }
