@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Xunit;
 
@@ -16,6 +17,16 @@ namespace Desktop.Tests
         public Server Server { get; }
         public User User { get; }
         public Syncer Syncer { get; }
+
+        /// <summary>
+        /// Mono closes its network-change listener when the last handler leaves (Syncer.ShutDown)
+        /// and can crash the process on the next subscription; one handler for the whole run
+        /// keeps the listener open.
+        /// </summary>
+        static ServerFixture()
+        {
+            NetworkChange.NetworkAvailabilityChanged += (sender, e) => { };
+        }
 
         public ServerFixture()
         {
