@@ -146,6 +146,7 @@ namespace Desktop {
         public static string GetTempFolderPath(string userId) {
             var appDir = AppDomain.CurrentDomain.BaseDirectory;
             var path = Path.Combine(appDir, "tmp", userId);
+            Directory.CreateDirectory(path);
             return path;
         }
 
@@ -190,7 +191,7 @@ namespace Desktop {
                 }
             } catch (Exception) {
                 string message = Localization._("We couldn't find a suitable application to open this link: %(link)s");
-                message = Localization.Format(message, url);
+                message = Localization.Format(message, new { link = url });
                 message += "\n\n";
                 message += Localization._("Would you like to copy the link to the clipboard?");
                 DialogResult result = MessageBox.Show(owner, message, Localization._("Error"), MessageBoxButtons.OKCancel, MessageBoxIcon.Error);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 
 namespace Desktop.Tests
@@ -74,6 +75,14 @@ namespace Desktop.Tests
             Assert.ThrowsAny<Exception>(() => Build.GetBuildNumber(new Version(1, 100, 0, 0)));
             Assert.ThrowsAny<Exception>(() => Build.GetBuildNumber(new Version(1, 0, 100, 0)));
             Assert.ThrowsAny<Exception>(() => Build.GetBuildNumber(new Version(1, 0, 0, 100)));
+        }
+
+        [Fact]
+        public void TempFolderForPrintedDocumentsIsThere()
+        {
+            var path = IoUtils.GetTempFolderPath("user" + Guid.NewGuid().ToString("N"));
+            Assert.True(Directory.Exists(path));
+            Directory.Delete(path);
         }
     }
 }
