@@ -763,6 +763,8 @@ namespace Desktop {
                         ContextMenu = contextMenu,
                         LeftClickCommand = new ActivateCommand(),
                     };
+                    // Created in code, the icon is never loaded into a window, so it is created here.
+                    _taskbarIcon.ForceCreate(false);
                 }
                 else {
                     _taskbarIcon.Visibility = System.Windows.Visibility.Visible;
@@ -877,7 +879,6 @@ namespace Desktop {
         }
 
         public void SyncerUpdateLinkedAccount(string messagePbLiteBase64, string userId) {
-            Check.NotMainThread();
             Dispatcher.InvokeAsync(() =>
             {
                 foreach (var window in OpenWindows) {
