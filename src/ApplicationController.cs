@@ -200,7 +200,7 @@ namespace Desktop {
         static Tuple<string, string, string, bool> ExtractJaltetraId(string file) {
             // Any other scheme returns an all-null tuple, which NewImportWindows treats as a file
             // path rather than a link.
-            if (!file.StartsWith("jaltetra:") && !file.StartsWith("quipdev:")) {
+            if (!file.StartsWith("jaltetra:") && !file.StartsWith("jaltetradev:")) {
                 return Tuple.Create<string, string, string, bool>(null, null, null, false);
             }
             Uri uri;
@@ -353,6 +353,8 @@ namespace Desktop {
                     var multiAccountId = Accounts.Instance.MultiAccountId;
                     DoSignOut(deleteDatabase: true, closeLoginWindows: true);
                     if (initializeSyncers) {
+                        // At start no syncer exists yet, so DoSignOut found no database to wipe.
+                        users.ForEach(user => WipeDatabase(user.UserId, null));
                         if (!InitializeSyncers()) {
                             // Initalize failed and showed an error dialog already; don't log back in.
                             return true;
@@ -736,21 +738,6 @@ namespace Desktop {
             syncer.UpdateUnsavedChangesDelegate += SyncerUpdateUnsavedChanges;
             syncer.WarnDatabaseWriteErrorDelegate += SyncerHandleDatabaseWriteError;
             _syncers[user.UserId] = syncer;
-            return ApplicationBridge.InitStatus.Okay;
-        }
-
-        public bool InitializeSyncers() {
-            ShutDownSyncers();
-            // Initialization is all-or-nothing. One failing user shuts down every syncer,
-            // including those already started, before the error is handled.
-            foreach (User user in Accounts.Instance.Users) {
-                var syncerStatus = InitializeSyncer(user);
-                if (syncerStatus != ApplicationBridge.InitStatus.Okay) {
-                    ShutDownSyncers();
-                    HandleSyncerInitError(user, syncerStatus);
-                    return false;
-                }
-            }
             if (Accounts.Instance.Users.Any()) {
                 // The tray icon is created once and then only hidden or shown again.
                 // ShutDownSyncers hides it.
@@ -768,6 +755,21 @@ namespace Desktop {
                 }
                 else {
                     _taskbarIcon.Visibility = System.Windows.Visibility.Visible;
+                }
+            }
+            return ApplicationBridge.InitStatus.Okay;
+        }
+
+        public bool InitializeSyncers() {
+            ShutDownSyncers();
+            // Initialization is all-or-nothing. One failing user shuts down every syncer,
+            // including those already started, before the error is handled.
+            foreach (User user in Accounts.Instance.Users) {
+                var syncerStatus = InitializeSyncer(user);
+                if (syncerStatus != ApplicationBridge.InitStatus.Okay) {
+                    ShutDownSyncers();
+                    HandleSyncerInitError(user, syncerStatus);
+                    return false;
                 }
             }
             return true;
