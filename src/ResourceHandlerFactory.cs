@@ -30,6 +30,8 @@ namespace Desktop.Handlers
             _useEmbeddedEditor = useEmbeddedEditor;
         }
 
+        public bool HasHandlers => true;
+
         public IResourceRequestHandler GetResourceRequestHandler(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame,
             IRequest request, bool isNavigation, bool isDownload, string requestInitiator, ref bool disableDefaultHandling)
         {
@@ -52,8 +54,14 @@ namespace Desktop.Handlers
             if (uri.AbsolutePath == FramePath)
             {
                 var query = HttpUtility.ParseQueryString(uri.Query);
-                var page = _syncer.GetElementFrame(query.AllKeys.ToDictionary(key => key, key => query[key]));
-                return page == null ? null : ResourceHandler.FromString(page.Item1, page.Item2);
+                var args = query.AllKeys.ToDictionary(key => key, key => query[key]);
+                // The frame page loads the Elements API from these.
+                args["elements_js_url"] = Host.ElementsJsUrl;
+                args["elements_module_loader_js_url"] = Host.ElementsModuleLoaderJsUrl;
+                args["elements_css_url"] = Host.ElementsCssUrl;
+                args["elements_css_retina_url"] = Host.ElementsCssRetinaUrl;
+                var page = _syncer.GetElementFrame(args);
+                return page == null ? null : ResourceHandler.FromString(page.Item1, mimeType: page.Item2);
             }
             var parts = uri.AbsolutePath.TrimStart('/').Split(new[] { '/' }, 3);
             if (parts.Length < 3)

@@ -92,7 +92,10 @@ namespace Desktop.Tests
             File.WriteAllText(embeddedFile, "embedded file");
             try
             {
-                Assert.Contains($"/{config}/1/index.js", Read(Resource(factory, $"{elements}/-/frame?element_config_id={config}&version=1")));
+                var frame = Read(Resource(factory, $"{elements}/-/frame?element_config_id={config}&version=1"));
+                Assert.Contains($"/{config}/1/index.js", frame);
+                Assert.Contains($"src=\"{Host.ElementsJsUrl}\"", frame);
+                Assert.Contains($"href=\"{Host.ElementsCssUrl}\"", frame);
                 Assert.Equal("element file", Read(Resource(factory, $"{elements}/{config}/1/js/index.js")));
                 Assert.Equal("embedded file", Read(Resource(factory, $"{Host.WebBaseUrl}/-/element/api/{embeddedName}")));
                 Assert.Null(Resource(factory, Host.WebBaseUrl + "/docuA000001"));

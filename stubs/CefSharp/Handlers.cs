@@ -24,6 +24,8 @@ namespace CefSharp
 
     public interface IResourceRequestHandlerFactory
     {
+        bool HasHandlers { get; }
+
         IResourceRequestHandler GetResourceRequestHandler(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool isNavigation, bool isDownload, string requestInitiator, ref bool disableDefaultHandling);
     }
 

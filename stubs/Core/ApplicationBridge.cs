@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
@@ -240,8 +241,10 @@ namespace Desktop
         }
 
         /// <summary>
-        /// Returns (html, "text/html") for a page that loads /&lt;element_config_id&gt;/&lt;version&gt;/index.js,
-        /// or null when either argument is missing.
+        /// Returns (html, "text/html") for a page that loads the Elements API files the arguments
+        /// name (elements_css_url, elements_css_retina_url, elements_module_loader_js_url,
+        /// elements_js_url) and then /&lt;element_config_id&gt;/&lt;version&gt;/index.js, or null when
+        /// element_config_id or version is missing.
         /// </summary>
         public Tuple<string, string> GetElementFrame(Dictionary<string, string> args)
         {
@@ -252,7 +255,13 @@ namespace Desktop
                 return null;
             }
             var script = $"/{Uri.EscapeDataString(elementConfigId)}/{Uri.EscapeDataString(version)}/index.js";
-            var html = "<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"></head>\n" +
+            string Tag(string key, string format) =>
+                args.TryGetValue(key, out var url) ? string.Format(format, WebUtility.HtmlEncode(url)) : "";
+            var head = Tag("elements_css_url", "<link rel=\"stylesheet\" href=\"{0}\">") +
+                Tag("elements_css_retina_url", "<link rel=\"stylesheet\" media=\"(min-resolution: 2dppx)\" href=\"{0}\">") +
+                Tag("elements_module_loader_js_url", "<script src=\"{0}\"></script>") +
+                Tag("elements_js_url", "<script src=\"{0}\"></script>");
+            var html = $"<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\">{head}</head>\n" +
                 $"<body><script src=\"{script}\"></script></body></html>\n";
             return new Tuple<string, string>(html, "text/html");
         }
