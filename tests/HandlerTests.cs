@@ -25,8 +25,6 @@ namespace Desktop.Tests
         private class Frame : IFrame
         {
             public string Url { get; set; }
-
-            public IFrame Parent => null;
         }
 
         private readonly ServerFixture _fixture;

@@ -18,11 +18,6 @@ namespace CefSharp
     public interface IFrame
     {
         string Url { get; }
-
-        /// <summary>
-        /// Null for the main frame.
-        /// </summary>
-        IFrame Parent { get; }
     }
 
     public interface IRequest
