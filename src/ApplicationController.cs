@@ -261,8 +261,8 @@ namespace Desktop {
 
         bool NewImportWindows(string[] filePaths, MainWindow window = null) {
             Check.MainThread();
-            // This returns true for any non-empty list, even if no window ended up being opened.
-            // Callers then skip opening their default window.
+            // This returns true for any non-empty list, and every branch below opens or reuses a
+            // window, so callers skip opening their default window.
             if (filePaths.Any()) {
                 bool usedWindow = false;
                 foreach (var file in filePaths) {
@@ -299,11 +299,13 @@ namespace Desktop {
                         activeWindow.LoadUrl(jaltetraLoginUrl);
                     } else if (_syncers.Count > 0) {
                         NewWindowForSyncer(_syncers[NewWindowUser()], openCopyTemplateDialog: false).ImportFile(file);
-                    } else if (window != null) {
-                        if (!usedWindow) {
+                    } else if (!usedWindow) {
+                        if (window == null) {
+                            InitialWindow();
+                        } else {
                             window.updateObjectIdAndSecretPath(null, null);
-                            usedWindow = true;
                         }
+                        usedWindow = true;
                     }
                 }
                 return true;

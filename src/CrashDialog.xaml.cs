@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
+using Microsoft.AppCenter.Crashes;
 
 namespace Desktop 
 {
@@ -141,6 +142,7 @@ namespace Desktop
 
     void OnClick_AppCenterException(object sender, RoutedEventArgs e)
     {
+      Crashes.GenerateTestCrash();
     }
 
     void OnClick_CEFBrowserProcessCrash(object sender, RoutedEventArgs e)

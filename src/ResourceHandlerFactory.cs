@@ -68,7 +68,10 @@ namespace Desktop.Handlers
             {
                 return null;
             }
-            return FileHandler(_syncer.GetElementResourceFilePath(parts[0], parts[1], Uri.UnescapeDataString(parts[2])));
+            // A file served for an element lies inside that element's folder.
+            var folder = Path.GetFullPath(_syncer.GetElementResourceFilePath(parts[0], parts[1], "")) + Path.DirectorySeparatorChar;
+            var path = Path.GetFullPath(_syncer.GetElementResourceFilePath(parts[0], parts[1], Uri.UnescapeDataString(parts[2])));
+            return path.StartsWith(folder, StringComparison.Ordinal) ? FileHandler(path) : null;
         }
 
         private static IResourceHandler FileHandler(string path)

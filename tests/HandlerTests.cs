@@ -84,6 +84,9 @@ namespace Desktop.Tests
             var elementFile = _fixture.Syncer.GetElementResourceFilePath(config, "1", "js/index.js");
             Directory.CreateDirectory(Path.GetDirectoryName(elementFile));
             File.WriteAllText(elementFile, "element file");
+            var outsideName = Guid.NewGuid().ToString("N") + ".js";
+            var outsideFile = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(elementFile)))), outsideName);
+            File.WriteAllText(outsideFile, "outside file");
             var embeddedName = Guid.NewGuid().ToString("N") + ".js";
             var embeddedFile = Path.Combine(Host.EmbeddedWebDir, "element", "api", embeddedName);
             Directory.CreateDirectory(Path.GetDirectoryName(embeddedFile));
@@ -99,10 +102,12 @@ namespace Desktop.Tests
                 Assert.Null(Resource(factory, Host.WebBaseUrl + "/docuA000001"));
                 Assert.Null(Resource(factory, $"{elements}/{config}/1/missing.js"));
                 Assert.Null(Resource(factory, $"{elements}/-/frame?element_config_id={config}"));
+                Assert.Null(Resource(factory, $"{elements}/{config}/1/..%2F..%2F{outsideName}"));
             }
             finally
             {
                 File.Delete(embeddedFile);
+                File.Delete(outsideFile);
             }
         }
 

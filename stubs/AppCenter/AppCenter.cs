@@ -32,5 +32,13 @@ namespace Microsoft.AppCenter.Crashes
         public static void TrackError(Exception exception)
         {
         }
+
+        /// <summary>
+        /// Throws, as a test crash does; nothing is sent.
+        /// </summary>
+        public static void GenerateTestCrash()
+        {
+            throw new InvalidOperationException("AppCenter test crash");
+        }
     }
 }

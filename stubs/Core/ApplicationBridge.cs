@@ -54,8 +54,8 @@ namespace Desktop
         private byte[] _hostData;
 
         /// <summary>
-        /// Writes nothing until InitializeLogging has run. Each call appends one line:
-        /// "timestamp [thread] LEVEL file:line function message".
+        /// Writes nothing until InitializeLogging has run. Each call appends one line to log.txt
+        /// and writes it to standard output: "timestamp [thread] LEVEL file:line function message".
         /// </summary>
         internal static void Log(Logging.Level level, string filePath, int lineNumber, string functionName, string message)
         {
@@ -71,6 +71,8 @@ namespace Desktop
                 var line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2} {3}:{4} {5} {6}{7}",
                     DateTime.Now, threadName, level.ToString().ToUpperInvariant(), file[file.Length - 1],
                     lineNumber, functionName, message, Environment.NewLine);
+                // Shown on the console that Settings.Default.ShowConsole opens.
+                Console.Write(line);
                 try
                 {
                     File.AppendAllText(_logPath, line);
