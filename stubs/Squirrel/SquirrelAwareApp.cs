@@ -1,4 +1,4 @@
-// Stand-in for Squirrel's SquirrelAwareApp (updater): runs the install, update, obsolete, uninstall and first-run hooks named by the command line.
+// Stand-in for Squirrel's SquirrelAwareApp (updater): runs the install, update and uninstall hooks named by the command line.
 using System;
 using System.Linq;
 
@@ -7,26 +7,17 @@ namespace Squirrel
     public static class SquirrelAwareApp
     {
         /// <summary>
-        /// Reads "--squirrel-install|updated|obsolete|uninstall &lt;version&gt;" or
-        /// "--squirrel-firstrun" from the given or the process arguments. After any hook but
-        /// first-run the process exits, as the installer expects.
+        /// Reads "--squirrel-install|updated|uninstall &lt;version&gt;" from the process
+        /// arguments. After any hook the process exits, as the installer expects.
         /// </summary>
         public static void HandleEvents(
             Action<Version> onInitialInstall = null,
             Action<Version> onAppUpdate = null,
-            Action<Version> onAppObsoleted = null,
-            Action<Version> onAppUninstall = null,
-            Action onFirstRun = null,
-            string[] arguments = null)
+            Action<Version> onAppUninstall = null)
         {
-            var args = arguments ?? Environment.GetCommandLineArgs().Skip(1).ToArray();
+            var args = Environment.GetCommandLineArgs().Skip(1).ToArray();
             if (args.Length == 0)
             {
-                return;
-            }
-            if (args[0] == "--squirrel-firstrun")
-            {
-                onFirstRun?.Invoke();
                 return;
             }
 
@@ -35,7 +26,6 @@ namespace Squirrel
             {
                 case "--squirrel-install": hook = onInitialInstall; break;
                 case "--squirrel-updated": hook = onAppUpdate; break;
-                case "--squirrel-obsolete": hook = onAppObsoleted; break;
                 case "--squirrel-uninstall": hook = onAppUninstall; break;
                 default: return;
             }

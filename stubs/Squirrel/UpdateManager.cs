@@ -1,5 +1,6 @@
-// Stand-in for Squirrel's UpdateManager (updater): checks the RELEASES list for a newer version; it downloads and applies no package, so RestartApp starts the same executable again.
+// Stand-in for Squirrel's UpdateManager (updater): checks the RELEASES list for a newer version; it downloads and applies no package, so RestartApp starts the same executable again once this process has exited.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -17,12 +18,9 @@ namespace Squirrel
         {
             _urlOrPath = urlOrPath;
             _downloader = urlDownloader;
-            // Squirrel installs each version in <root>\app-<version>\, so by default the root is
-            // the folder above the running executable's.
-            RootAppDirectory = rootDirectory
-                ?? (applicationName != null
-                    ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), applicationName)
-                    : Path.GetDirectoryName(Path.GetDirectoryName(ExePath)));
+            // Squirrel installs each version in <root>\app-<version>\, so the root is the folder
+            // above the running executable's.
+            RootAppDirectory = Path.GetDirectoryName(Path.GetDirectoryName(ExePath));
         }
 
         public string RootAppDirectory { get; }
@@ -33,29 +31,18 @@ namespace Squirrel
         }
 
         /// <summary>
-        /// Reads RELEASES under the update URL or folder and returns the newest entry whose version
+        /// Reads RELEASES under the update URL and returns the newest entry whose version
         /// is above the running one, else null. A failed read throws.
         /// </summary>
         public async Task<ReleaseEntry> UpdateApp()
         {
-            var data = await _downloader.DownloadUrl(ReleasesUrl());
+            var data = await _downloader.DownloadUrl(_urlOrPath.TrimEnd('/') + "/RELEASES");
             var current = Padded((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version);
             return Encoding.UTF8.GetString(data).Trim('\uFEFF').Split('\n')
                 .Select(ReleaseEntry.Parse)
                 .Where(e => e != null && Padded(e.Version) > current)
                 .OrderByDescending(e => Padded(e.Version))
                 .FirstOrDefault();
-        }
-
-        private string ReleasesUrl()
-        {
-            Uri uri;
-            if (Uri.TryCreate(_urlOrPath, UriKind.Absolute, out uri) && !uri.IsFile)
-            {
-                return _urlOrPath.TrimEnd('/') + "/RELEASES";
-            }
-            var folder = uri != null ? uri.LocalPath : Path.GetFullPath(_urlOrPath);
-            return new Uri(Path.Combine(folder, "RELEASES")).AbsoluteUri;
         }
 
         // 1.2.3 and 1.2.3.0 compare equal.
@@ -104,11 +91,18 @@ namespace Squirrel
         }
 
         /// <summary>
-        /// Starts this executable again; the caller is exiting.
+        /// Starts this executable again once this process has exited: a hidden PowerShell waits
+        /// for this process's id, then starts it. The caller is exiting.
         /// </summary>
         public static void RestartApp()
         {
-            System.Diagnostics.Process.Start(ExePath);
+            var script = "Wait-Process -Id " + Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue; " +
+                "Start-Process -FilePath '" + ExePath.Replace("'", "''") + "'";
+            Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -Command \"" + script + "\"")
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            });
         }
 
         public void Dispose()
