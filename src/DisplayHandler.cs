@@ -7,16 +7,5 @@ namespace Desktop
     /// </summary>
     internal class DisplayHandler : IDisplayHandler
     {
-        void IDisplayHandler.OnTitleChanged(IWebBrowser chromiumWebBrowser, TitleChangedEventArgs titleChangedArgs)
-        {
-        }
-
-        /// <summary>
-        /// Returning false lets the browser log the console message itself.
-        /// </summary>
-        bool IDisplayHandler.OnConsoleMessage(IWebBrowser chromiumWebBrowser, ConsoleMessageEventArgs consoleMessageArgs)
-        {
-            return false;
-        }
     }
 }

@@ -105,12 +105,6 @@ namespace CefSharp
 
     public interface IDisplayHandler
     {
-        void OnTitleChanged(IWebBrowser chromiumWebBrowser, TitleChangedEventArgs titleChangedArgs);
-
-        /// <summary>
-        /// Returning false lets the browser write the message to its own log.
-        /// </summary>
-        bool OnConsoleMessage(IWebBrowser chromiumWebBrowser, ConsoleMessageEventArgs consoleMessageArgs);
     }
 
     public class DownloadItem

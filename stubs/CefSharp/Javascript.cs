@@ -1,5 +1,4 @@
-// Stand-in for CefSharp (embedded Chromium): script results and the objects bound for page scripts.
-using System.Collections.Generic;
+// Stand-in for CefSharp (embedded Chromium): script results and the registry of objects bound for page scripts.
 
 namespace CefSharp
 {
@@ -27,18 +26,14 @@ namespace CefSharp
     }
 
     /// <summary>
-    /// Keeps each object registered for page scripts under its name. A name can be registered
-    /// once.
+    /// No page script runs, so registered objects are not kept.
     /// </summary>
     public class JavascriptObjectRepository
     {
-        private readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
-
         public JavascriptBindingSettings Settings { get; } = new JavascriptBindingSettings();
 
         public void Register(string name, object objectToBind, bool isAsync, BindingOptions options)
         {
-            _objects.Add(name, objectToBind);
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for CefSharp (embedded Chromium): a resource handler that answers a request with bytes and a mime type.
+// Stand-in for CefSharp (embedded Chromium): a resource handler that answers a request with bytes.
 using System.IO;
 using System.Text;
 
@@ -6,36 +6,28 @@ namespace CefSharp
 {
     public class ResourceHandler : IResourceHandler
     {
-        private ResourceHandler(Stream stream, string mimeType)
+        private ResourceHandler(Stream stream)
         {
             Stream = stream;
-            MimeType = mimeType;
         }
 
         public Stream Stream { get; }
 
-        public string MimeType { get; }
-
         public static ResourceHandler FromString(string text, string mimeType)
         {
-            return new ResourceHandler(new MemoryStream(Encoding.UTF8.GetBytes(text)), mimeType);
+            return new ResourceHandler(new MemoryStream(Encoding.UTF8.GetBytes(text)));
         }
 
         public static ResourceHandler FromFilePath(string fileName, string mimeType)
         {
-            return new ResourceHandler(new MemoryStream(File.ReadAllBytes(fileName)), mimeType);
+            return new ResourceHandler(new MemoryStream(File.ReadAllBytes(fileName)));
         }
 
         /// <summary>
-        /// The extension may be given with or without its dot, in any case.
+        /// The extension is given with its dot, in any case.
         /// </summary>
         public static string GetMimeType(string extension)
         {
-            if (!extension.StartsWith("."))
-            {
-                extension = "." + extension;
-            }
-
             switch (extension.ToLowerInvariant())
             {
                 case ".html":

@@ -52,11 +52,6 @@ namespace CefSharp.WinForms
 
         public JavascriptObjectRepository JavascriptObjectRepository { get; } = new JavascriptObjectRepository();
 
-        /// <summary>
-        /// The current entry of the history, or null before the first Load.
-        /// </summary>
-        public string Address => _historyIndex >= 0 ? _history[_historyIndex] : null;
-
         public bool CanGoBack => _historyIndex > 0;
 
         public bool CanGoForward => _historyIndex < _history.Count - 1;
