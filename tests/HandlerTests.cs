@@ -85,7 +85,7 @@ namespace Desktop.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(elementFile));
             File.WriteAllText(elementFile, "element file");
             var outsideName = Guid.NewGuid().ToString("N") + ".js";
-            var outsideFile = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(elementFile)))), outsideName);
+            var outsideFile = Path.GetFullPath(_fixture.Syncer.GetElementResourceFilePath(config, "1", "../../" + outsideName));
             File.WriteAllText(outsideFile, "outside file");
             var embeddedName = Guid.NewGuid().ToString("N") + ".js";
             var embeddedFile = Path.Combine(Host.EmbeddedWebDir, "element", "api", embeddedName);
