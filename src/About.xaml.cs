@@ -28,6 +28,7 @@ namespace Desktop
             NativeWindow ownerWindow = new NativeWindow();
             ownerWindow.AssignHandle(new WindowInteropHelper(this).Handle);
             IoUtils.OpenLink(ownerWindow, e.Uri.ToString());
+            ownerWindow.ReleaseHandle();
         }
     }
 }

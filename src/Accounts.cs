@@ -199,7 +199,7 @@ namespace Desktop
             serializer.Serialize(ms, Instance);
 
             ms.Position = 0;
-            var bytes = ms.GetBuffer();
+            var bytes = ms.ToArray();
             bytes = Protect(bytes);
 
             File.WriteAllBytes(GetCredentialsFilePath(), bytes);

@@ -60,7 +60,7 @@ namespace Desktop {
         bool _restarting;
         string _lastWindowUserId;
 
-        bool _hasShownWriteErrorDialog = false;
+        int _hasShownWriteErrorDialog = 0;
         
         public class NonFatalSquirrelException : Logging.NonFatalException {
             public NonFatalSquirrelException(Exception inner) : base(inner) {}
@@ -1465,10 +1465,9 @@ namespace Desktop {
 
             // The dialog is shown at most once per process, even if several syncers report write
             // errors.
-            if (_hasShownWriteErrorDialog) {
+            if (Interlocked.Exchange(ref _hasShownWriteErrorDialog, 1) == 1) {
                 return;
             }
-            _hasShownWriteErrorDialog = true;
 
             var title = Localization._("Critical Error");
             var err = Localization._("We could not write the latest changes to the database. Please quit the app and contact support@jaltetra.com if this error persists.");
@@ -1676,6 +1675,7 @@ namespace Desktop {
             } else {
                 Logging.Error("Could not acquire import lock, skipping file import.");
             }
+            editMutex.Dispose();
         }
 
         static string[] ClearFileImports() {
@@ -1699,6 +1699,7 @@ namespace Desktop {
             } else {
                 Logging.Error("Could not acquire import lock, skipping file import.");
             }
+            editMutex.Dispose();
             if (filePaths.Any()) {
                 Logging.Info("IMPORT: Retrieved files for import: " + string.Join(", ", filePaths.Select(s => $"\"{s}\"")));
             }

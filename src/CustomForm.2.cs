@@ -91,7 +91,8 @@ namespace Desktop
 
             if (paintBackground)
             {
-                g.FillRectangle(new SolidBrush(active ? CustomForm.ColorTitleBar : CustomForm.ColorBorderInactive), Bounds);
+                using (var brush = new SolidBrush(active ? CustomForm.ColorTitleBar : CustomForm.ColorBorderInactive))
+                    g.FillRectangle(brush, Bounds);
             }
 
             if (Enabled)
@@ -121,7 +122,8 @@ namespace Desktop
 
         private void DrawButton(Graphics g, FormStyle formStyle, Rectangle bounds, FormButtonStyle style, State state)
         {
-            g.FillRectangle(new SolidBrush(state.Background), bounds);
+            using (var brush = new SolidBrush(state.Background))
+                g.FillRectangle(brush, bounds);
 
             // The state background is filled first, so an empty rectangle still gets its fill
             // before the early return skips the text or image.

@@ -247,7 +247,8 @@ namespace Desktop
             bool beforeFirst = true;
             foreach (var b in _navigationButtons.Concat(_leftCaptionButtons))
             {
-                if (!b.Visible)
+                // Buttons without a menu, such as back and forward, get no popup.
+                if (!b.Visible || b.Menu == Menus.None)
                     continue;
 
                 // Only one separator is added, before the first visible button; if no button is
@@ -914,8 +915,8 @@ namespace Desktop
                 return (int)HTCAPTION;
 
             if (p.X <= _formStyle.ClientAreaPadding(_maximized, _maximizedPos).Left ||
-                p.X >= _formStyle.ClientAreaPadding(_maximized, _maximizedPos).Right ||
-                p.Y >= _formStyle.ClientAreaPadding(_maximized, _maximizedPos).Bottom)
+                p.X >= Width - _formStyle.ClientAreaPadding(_maximized, _maximizedPos).Right ||
+                p.Y >= Height - _formStyle.ClientAreaPadding(_maximized, _maximizedPos).Bottom)
                 return (int)HTBORDER;
 
             return (int)HTCLIENT;
@@ -974,6 +975,7 @@ namespace Desktop
             var region = new Region(e.Bounds);
             region.Exclude(ExcludePadding(e.Bounds, _formStyle.ClientAreaPadding(_maximized, _maximizedPos)));
             e.Graphics.Clip = region;
+            region.Dispose();
 
             var borderPen = new Pen(e.Active
                 ? ColorBorder
@@ -984,6 +986,7 @@ namespace Desktop
             };
 
             e.Graphics.DrawRectangle(borderPen, 0, 0, e.Bounds.Width, e.Bounds.Height);
+            borderPen.Dispose();
 
             // Draw caption bar
             var titleBarRect = new Rectangle(
@@ -991,7 +994,8 @@ namespace Desktop
                 _formStyle.BorderWidth(_maximized, _maximizedPos),
                 e.Bounds.Width - _formStyle.BorderWidth(_maximized, _maximizedPos) * 2,
                 _formStyle.TitleHeight);
-            e.Graphics.FillRectangle(new SolidBrush(e.Active ? ColorTitleBar : ColorBorderInactive), titleBarRect);
+            using (var titleBarBrush = new SolidBrush(e.Active ? ColorTitleBar : ColorBorderInactive))
+                e.Graphics.FillRectangle(titleBarBrush, titleBarRect);
 
             foreach (var b in _captionButtons)
                 b.DrawButton(Handle, e.Graphics, _formStyle, false, e.Active);
@@ -1016,6 +1020,7 @@ namespace Desktop
             if (hdc == IntPtr.Zero)
             {
                 Logging.Error("Failed to get HDC for NC area.");
+                region?.Dispose();
                 return;
             }
 
@@ -1029,6 +1034,7 @@ namespace Desktop
             finally
             {
                 ReleaseDC(Handle, hdc);
+                region?.Dispose();
             }
         }
 

@@ -25,9 +25,9 @@ namespace Desktop
             // save filter below.
             _fileName = fileName ?? "File.dat";
             _webClient = IoUtils.CreateWebClient();
-            // Only requests to the API base URL carry the user's bearer token; links to any other
+            // Only requests under the API base URL carry the user's bearer token; links to any other
             // host are fetched without it.
-            if (_url.StartsWith(Host.ApiBaseUrl))
+            if (Host.IsApiUrl(_url))
             {
                 _webClient.Headers.Add("Authorization", String.Format("Bearer {0}", user.AuthToken));
             }

@@ -178,9 +178,7 @@ namespace Desktop
                     serializer.Serialize(stream, hostMessage);
                     stream.Position = 0;
 
-                    // GetBuffer returns the whole backing array, which can be longer than the
-                    // written length, so the file may end with extra zero bytes.
-                    byte[] buffer = stream.GetBuffer();
+                    byte[] buffer = stream.ToArray();
 
                     File.WriteAllBytes(ProtoFilePath(), buffer);
                 }

@@ -60,8 +60,8 @@ namespace Desktop
 		public static void Exception(Exception e, [CallerMemberName]string functionName = "",
 			[CallerFilePath]string filePath = "", [CallerLineNumber]int lineNumber = 0)
 		{
-			Crashes.TrackError(e);
 			e = new NonFatalException(e);
+			Crashes.TrackError(e);
 			ApplicationBridge.Log(Level.Error, filePath, lineNumber, functionName, $"Exception: {e}");
 		}
 

@@ -85,13 +85,13 @@ namespace Desktop
                 Process.Start(request.Url);
 
                 var waitingUrl = ParseWaitingUrl(request.Url);
-                if (waitingUrl != null)
+                if (waitingUrl != null && Host.IsQuipUrl(waitingUrl))
                 {
                     // Show the waiting page in the embedded browser while the login continues externally.
                     request.Url = waitingUrl;
                     return CefReturnValue.Continue;
                 }
-                // Without a waiting_url the in-app navigation is dropped.
+                // Without a waiting_url on the service's host the in-app navigation is dropped.
                 return CefReturnValue.Cancel;
             }
             else if (Urls.IsIllegalUrl(request.Url))

@@ -570,10 +570,10 @@ namespace Desktop
                     {
                         InvokeAsyncIfActive(() =>
                         {
-                            var response = scriptTask.Result;
+                            var response = scriptTask.IsFaulted ? null : scriptTask.Result;
                             if (scriptTask.IsFaulted || !response.Success)
                             {
-                                Logging.Exception(new Exception($"CRITICAL: app.desktop.main failed! Error: {response.Message}"));
+                                Logging.Exception(new Exception($"CRITICAL: app.desktop.main failed! Error: {response?.Message ?? scriptTask.Exception.Message}"));
                                 return;
                             }
 
@@ -1352,17 +1352,17 @@ namespace Desktop
                     printView.LoadError += delegate (object loadSender, LoadErrorEventArgs loadArgs)
                     {
                         printCallback(false, "Print view load error");
-                        BeginInvoke(new MethodInvoker(() => Controls.Remove(printView)));
+                        BeginInvoke(new MethodInvoker(() => { Controls.Remove(printView); printView.Dispose(); }));
                     };
 
                     printView.FrameLoadEnd += delegate (object printSender, FrameLoadEndEventArgs printArgs)
                     {
                         printCallback(true, null);
-                        BeginInvoke(new MethodInvoker(() => Controls.Remove(printView))); // Delete the blank pdf view
+                        BeginInvoke(new MethodInvoker(() => { Controls.Remove(printView); printView.Dispose(); })); // Delete the blank pdf view
                     };
 
                     // The PDF view is added only to load the file; "auto_print" was requested in
-                    // the conversion options. The view is removed again from both load handlers.
+                    // the conversion options. Both load handlers remove the view again and dispose it.
                     Controls.Add(printView); // Add an empty Pdf view to print from
                 });
             };

@@ -59,14 +59,10 @@ namespace Desktop
             {
                 EditKey(@"Software\Classes", key =>
                 {
-                    // Each tree is deleted only if present; DeleteSubKeyTree on a missing key
-                    // would throw.
-                    if (key.OpenSubKey("Jaltetra") != null)
-                        key.DeleteSubKeyTree("Jaltetra");
-                    if (key.OpenSubKey("JaltetraDev") != null)
-                        key.DeleteSubKeyTree("JaltetraDev");
-                    if (key.OpenSubKey("Jaltetra-Login") != null)
-                        key.DeleteSubKeyTree("Jaltetra-Login");
+                    // Each tree is deleted only if present; a missing key is skipped, not thrown on.
+                    key.DeleteSubKeyTree("Jaltetra", false);
+                    key.DeleteSubKeyTree("JaltetraDev", false);
+                    key.DeleteSubKeyTree("Jaltetra-Login", false);
                 });
             }
             catch (Exception ex)
@@ -162,9 +158,9 @@ namespace Desktop
             using (RegistryKey rk = global::Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key,
                 Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
-                if (key == null)
+                if (rk == null)
                 {
-                    Logging.Error("Could not open registry key: " + rk);
+                    Logging.Error("Could not open registry key: " + key);
                     return false;
                 }
 
@@ -185,8 +181,9 @@ namespace Desktop
         {
             string localApplicationData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             string installDirPath = Path.Combine(localApplicationData, "Jaltetra");
-            // The newest build number wins. If the install directory is missing, GetDirectories
-            // throws rather than returning null.
+            // The newest build number wins. A missing install directory gives null.
+            if (!Directory.Exists(installDirPath))
+                return null;
             string latestVersionDir = System.IO.Directory.GetDirectories(installDirPath, "app-*").OrderBy(DirToBuildNumber).LastOrDefault();
             return latestVersionDir != null ? Path.Combine(latestVersionDir, "Jaltetra.exe") : null;
         }

@@ -14,8 +14,8 @@ namespace Desktop
             var area = Screen.GetWorkingArea(control.Location);
             return (control.Location.Y + control.Size.Height > area.Bottom ||
                 control.Location.X + control.Size.Width > area.Right ||
-                control.Location.X < -50 ||
-                control.Location.Y < -50);
+                control.Location.X < area.Left - 50 ||
+                control.Location.Y < area.Top - 50);
         }
 
         /// <summary>

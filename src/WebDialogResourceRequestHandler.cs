@@ -36,14 +36,14 @@ namespace Desktop
         protected override CefReturnValue OnBeforeResourceLoad(IWebBrowser browserControl, IBrowser browser, IFrame frame, IRequest request,
             IRequestCallback callback)
         {
-            // Proxied URLs get headers. Other service URLs get a session cookie instead. Any other
-            // URL is left unchanged.
+            // Proxied URLs get headers. Other service URLs get a session cookie instead when there
+            // is a syncer. Any other URL is left unchanged.
             if (ProxyUrls.ShouldProxy(request.Url))
             {
                 AddAuthorizationAndDeviceHeaders(request);
                 return CefReturnValue.Continue;
             }
-            else if (Host.IsQuipUrl(request.Url))
+            else if (_syncer != null && Host.IsQuipUrl(request.Url))
             {
                 // The cookie is scoped to the request's host and expires 60 seconds after this
                 // request. Each later service request sets it again.

@@ -38,6 +38,7 @@ namespace Desktop.Tests
         {
             Accounts.Instance.Users.Add(NewUser("u1"));
             Accounts.Instance.Users.Add(NewUser("u2"));
+            Accounts.Instance.Users.Add(NewUser("u3"));
             Accounts.Instance.MultiAccountId = "multi";
             Accounts.Instance.SaveState();
 
@@ -45,12 +46,13 @@ namespace Desktop.Tests
             Reload();
 
             Assert.Equal("multi", Accounts.Instance.MultiAccountId);
-            Assert.Equal(new[] { "u1", "u2" }, Accounts.Instance.Users.Select(u => u.UserId));
+            Assert.Equal(new[] { "u1", "u2", "u3" }, Accounts.Instance.Users.Select(u => u.UserId));
             var user = Accounts.GetUser("u2");
             Assert.Equal(
                 new[] { "token-u2", "folder-u2", "wss://sync.example/u2", "wss://notify.example/n" },
                 new[] { user.AuthToken, user.DesktopFolderId, user.WebSocketUrl, user.NotifyWebSocketUrl });
             Assert.True(Accounts.IsLoggedIn());
+            Assert.EndsWith("</Accounts>", Encoding.UTF8.GetString(Accounts.Unprotect(File.ReadAllBytes(UsersFile))), StringComparison.Ordinal);
         }
 
         [Fact]

@@ -57,6 +57,10 @@ namespace Desktop.Tests
             Assert.Equal(service.Url, url);
             Assert.Equal(("_api_session", _fixture.User.AuthToken, new Uri(Host.WebBaseUrl).Host), (cookie.Name, cookie.Value, cookie.Domain));
             Assert.InRange(cookie.Expires.Value, DateTime.UtcNow, DateTime.UtcNow.AddSeconds(61));
+
+            IResourceRequestHandler syncerless = new WebDialogResourceRequestHandler(null);
+            Assert.Equal(CefReturnValue.Continue, syncerless.OnBeforeResourceLoad(browser, null, null, new Request { Url = service.Url }, null));
+            Assert.Single(browser.Cookies);
         }
 
         private static Stream Resource(IResourceRequestHandlerFactory factory, string url)

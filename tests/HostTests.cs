@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace Desktop.Tests
@@ -32,6 +33,10 @@ namespace Desktop.Tests
                 Assert.Equal(server.CdnBaseUrl, Host.CdnBaseUrl);
                 Assert.Equal(server.ElementsBaseHost, Host.ElementsBaseHost);
             }
+
+            Host.Instance.SaveProto(Convert.ToBase64String(Encoding.UTF8.GetBytes("{}")));
+            Assert.EndsWith("</string>", File.ReadAllText(Host.ProtoFilePath()), StringComparison.Ordinal);
+            Host.Instance.ClearProto();
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Reflection;
 using Xunit;
 
 namespace Desktop.Tests
@@ -50,6 +52,24 @@ namespace Desktop.Tests
             {
                 Host.Instance.ProtoHost = null;
             }
+        }
+
+        [Fact]
+        public void DownloadWindowSendsTheTokenOnlyToTheApiHost()
+        {
+            Host.Instance.ProtoHost = null;
+            var user = new User("u1", "token-u1", "", "", "", false, false);
+            string Authorization(string url)
+            {
+                using (var window = new DownloadWindow(user, "1", url, "file.pdf"))
+                {
+                    var client = (WebClient) typeof(DownloadWindow).GetField("_webClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+                    return client.Headers["Authorization"];
+                }
+            }
+
+            Assert.Equal("Bearer token-u1", Authorization("https://api.apphost.example/2/blob/threadA1/hash"));
+            Assert.Null(Authorization("https://api.apphost.example.org/file.pdf"));
         }
 
         [Fact]
