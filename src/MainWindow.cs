@@ -573,7 +573,7 @@ namespace Desktop
                             var response = scriptTask.IsFaulted ? null : scriptTask.Result;
                             if (scriptTask.IsFaulted || !response.Success)
                             {
-                                Logging.Exception(new Exception($"CRITICAL: app.desktop.main failed! Error: {response?.Message ?? scriptTask.Exception.Message}"));
+                                Logging.Exception(new Exception($"CRITICAL: app.desktop.main failed! Error: {(scriptTask.IsFaulted ? scriptTask.Exception.Message : response.Message)}"));
                                 return;
                             }
 
