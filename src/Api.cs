@@ -74,14 +74,14 @@ namespace Desktop
         {
             // An empty "document_html" value counts as absent, so the export falls back to a plain
             // GET with the arguments in the URL.
-            var isKemal = extraArgs.ContainsKey("document_html") && extraArgs["document_html"].Length > 0;
+            var hasDocumentHtml = extraArgs.ContainsKey("document_html") && extraArgs["document_html"].Length > 0;
             try {
                 using (var client = IoUtils.CreateWebClient()) {
                     var url = UrlForApiCall(
                         filetype + "/" + documentId, secretPath,
-                        isKemal ? null : extraArgs);
+                        hasDocumentHtml ? null : extraArgs);
                     AddAuthorizationAndDeviceHeaders(client, authToken);
-                    if (isKemal) {
+                    if (hasDocumentHtml) {
                         var requestParams = new System.Collections.Specialized.NameValueCollection();
                         foreach (var kvp in extraArgs) {
                             requestParams.Add(kvp.Key, kvp.Value);

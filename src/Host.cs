@@ -203,11 +203,11 @@ namespace Desktop
             return Settings.Default.UseLocalServer;
         }
 
-        private static HostType SettingsSeverType => Settings.Default.UseLocalServer
+        private static HostType SettingsServerType => Settings.Default.UseLocalServer
             ? HostType.HostLocal
             : HostType.HostProduction;
 
-        private static HostType ProtoSeverType => HostType.HostProto;
+        private static HostType ProtoServerType => HostType.HostProto;
 
         private static HostType DefaultServerType => HostType.HostProduction;
 
@@ -221,12 +221,12 @@ namespace Desktop
             {
                 if (AreSettingsEnabled())
                 {
-                    return SettingsSeverType;
+                    return SettingsServerType;
                 }
 
                 if (Instance.ProtoHost != null)
                 {
-                    return ProtoSeverType;
+                    return ProtoServerType;
                 }
 
                 return DefaultServerType;

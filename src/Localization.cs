@@ -27,9 +27,9 @@ namespace Desktop
             if (translations == null || !translations.TryGetValue(message, out translatedSnippet))
             {
                 // no translation provided - return the original message without suffix code argument:
-                var suffixIdentationPosition = message.LastIndexOf("[", StringComparison.InvariantCulture) - 1;
-                suffixIdentationPosition = suffixIdentationPosition >= 0 ? suffixIdentationPosition : message.Length;
-                translatedSnippet = message.Substring(0, suffixIdentationPosition);
+                var suffixPosition = message.LastIndexOf("[", StringComparison.InvariantCulture) - 1;
+                suffixPosition = suffixPosition >= 0 ? suffixPosition : message.Length;
+                translatedSnippet = message.Substring(0, suffixPosition);
             }
 
             return translatedSnippet;

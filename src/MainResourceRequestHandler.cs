@@ -110,8 +110,8 @@ namespace Desktop
 
             // Only the login-complete URL gets here. The request is always cancelled, and the
             // account is built on the UI thread.
-            var queryStringBuilder = new Uri(request.Url);
-            var queryString = HttpUtility.ParseQueryString(queryStringBuilder.Query);
+            var uri = new Uri(request.Url);
+            var queryString = HttpUtility.ParseQueryString(uri.Query);
             var userId = queryString["user_id"];
             var oauthToken = queryString["oauth_token"];
             var desktopFolderId = queryString["desktop_folder_id"];

@@ -152,7 +152,7 @@ namespace Desktop
 				if (Accounts.Instance.MultiAccountId != null && multiAccountId != Accounts.Instance.MultiAccountId)
 				{
 					// When logging in to a different Jaltetra multiaccount, sign out of the existing one.
-					ApplicationController.Instance.DoSignOut(/*removeAccount*/true, /*eraseSettings*/false);
+					ApplicationController.Instance.DoSignOut(deleteDatabase: true, closeLoginWindows: false);
 				}
 
 				Host.Instance.SaveProto(hostMessage);

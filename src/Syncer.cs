@@ -420,13 +420,13 @@ namespace Desktop {
             return result;
         }
 
-        public bool ImportIsRestricted(string objectId) {
-            var result = _bridge.ImportIsRestricted(objectId);
+        public bool ImportIsRestricted(string companyId) {
+            var result = _bridge.ImportIsRestricted(companyId);
             return result;
         }
 
-        public bool ExportIsRestricted(string objectId) {
-            var result = _bridge.ExportIsRestricted(objectId);
+        public bool ExportIsRestricted(string companyId) {
+            var result = _bridge.ExportIsRestricted(companyId);
             return result;
         }
     }

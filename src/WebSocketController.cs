@@ -17,7 +17,7 @@ namespace Desktop
     public class WebSocketController
     {
         private const int ReconnectPeriodMs = 20000;
-        private const int HearbeatPeriodMs = 30000;
+        private const int HeartbeatPeriodMs = 30000;
 
         public WebSocketMessageDelegate MessageDelegate;
         public WebSocketConnectionDelegate ConnectionDelegate;
@@ -234,7 +234,7 @@ namespace Desktop
         {
             Check.MainThread();
             StopHeartbeat();
-            _heartbeatTimer = new Timer(HearbeatPeriodMs);
+            _heartbeatTimer = new Timer(HeartbeatPeriodMs);
             _heartbeatTimer.Elapsed += Heartbeat;
             _heartbeatTimer.Enabled = true;
         }
@@ -320,11 +320,11 @@ namespace Desktop
 
             if (IsOpenOrOpening(_socket))
             {
-                var action = _socket;
+                var socket = _socket;
                 Task.Run(() =>
                 {
                     Logging.Info("WEBSOCKET Disconnecting from " + _url);
-                    action.Close();
+                    socket.Close();
                 });
             }
 
