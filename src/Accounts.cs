@@ -49,10 +49,6 @@ namespace Desktop
         private static readonly Lazy<Accounts> Lazy =
             new Lazy<Accounts>(() => new Accounts());
 
-        #endregion
-
-        #region Singleton
-
         public static Accounts Instance => Lazy.Value;
 
         #endregion

@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
-using System;
 using System.IO.Compression;
 using System.Windows.Forms;
 using System.Windows.Interop;

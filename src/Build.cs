@@ -10,9 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Desktop.Properties;
 
-using BalSteps = System.Collections.Generic.IList<System.Collections.Generic.IList<object>>;
-using BalStep = System.Collections.Generic.IList<object>;
-
 
 namespace Desktop
 {

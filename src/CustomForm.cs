@@ -42,8 +42,6 @@ namespace Desktop
         public static readonly Color ColorCloseHover = ColorTranslator.FromHtml("#ffe81123");
         public static readonly Color ColorCloseActive = ColorTranslator.FromHtml("#fff1707a");
 
-        private const bool MessageLogging = false;
-
         private readonly bool _compatibilityMode;
         private readonly List<uint> _compatibilityModePositions;
         private readonly Dictionary<int, Action> _compatibilityModeActions;
@@ -73,8 +71,6 @@ namespace Desktop
 
         private POINT _maximizedPos;
         private object _maximized;
-
-        private static int _sMessageId;
 
         protected abstract void GoBack();
         protected abstract void GoForward();
@@ -282,8 +278,7 @@ namespace Desktop
                     {
                         // Each item's PerformClick is bound to its id, so choosing the copy in the
                         // system menu runs the same handler as the drop-down item.
-                        var localItem = item;
-                        _compatibilityModeActions[id] = new Action(localItem.PerformClick);
+                        _compatibilityModeActions[id] = item.PerformClick;
 
                         int flag = (int)MenuFlags.MF_STRING;
                         if (item.Checked)

@@ -113,8 +113,7 @@ namespace Desktop
                                 string hostMessage = (string) serializer.Deserialize(stream);
 
                                 // Convert base64 to byte array.
-                                byte[] result = Convert.FromBase64String(hostMessage);
-                                return result;
+                                return Convert.FromBase64String(hostMessage);
                             }
                         }
 
@@ -344,13 +343,13 @@ namespace Desktop
                             case ResourcesType.Embedded:
                                 return "elements-host.example";
                             case ResourcesType.Server:
-                                return string.Format("{0}", LocalElementsHost);
+                                return LocalElementsHost;
                             default:
                                 throw new InvalidOperationException("EditorType");
                         }
 
                     case HostType.HostLocal:
-                        return string.Format("{0}", LocalElementsHost);
+                        return LocalElementsHost;
 
                     case HostType.HostProto:
                         // Throws KeyNotFoundException if the proto dictionary lacks this key.
@@ -398,7 +397,7 @@ namespace Desktop
                         return "https://staging.apphost.example";
 
                     case HostType.HostLocal:
-                        return string.Format("{0}", Localhost);
+                        return Localhost;
 
                     case HostType.HostProto:
                         return Instance.ProtoHost["web_base_url"];
@@ -428,7 +427,7 @@ namespace Desktop
                         return "https://api-staging.apphost.example";
 
                     case HostType.HostLocal:
-                        return string.Format("{0}", LocalApiHost);
+                        return LocalApiHost;
 
                     case HostType.HostProto:
                         return Instance.ProtoHost["api_base_url"];
@@ -456,7 +455,7 @@ namespace Desktop
                         return "https://cdnhost.example";
 
                     case HostType.HostLocal:
-                        return string.Format("{0}", LocalS3Host);
+                        return LocalS3Host;
 
                     case HostType.HostProto:
                         return Instance.ProtoHost["cdn_base_url"];

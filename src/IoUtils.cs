@@ -130,12 +130,10 @@ namespace Desktop {
         public static ImageSource ToImageSource(Icon icon) {
             // Int32Rect.Empty takes the whole icon. The icon's handle must still be valid here, so
             // the caller must not dispose it first.
-            ImageSource imageSource = Imaging.CreateBitmapSourceFromHIcon(
+            return Imaging.CreateBitmapSourceFromHIcon(
                 icon.Handle,
                 System.Windows.Int32Rect.Empty,
                 BitmapSizeOptions.FromEmptyOptions());
-
-            return imageSource;
         }
 
         /// <summary>

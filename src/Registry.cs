@@ -73,8 +73,7 @@ namespace Desktop
 
         private static void DoUpdateRegistry(string friendlyName, string progId, string startupCommand)
         {
-            string key = null;
-            key = string.Format("Software\\Classes\\{0}", progId);
+            string key = string.Format("Software\\Classes\\{0}", progId);
             EditKey(key, delegate(RegistryKey rk)
             {
                 rk.SetValue(null, friendlyName);

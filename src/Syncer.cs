@@ -337,8 +337,7 @@ namespace Desktop {
 
 
         public async Task<bool> UpdateInbox() {
-            var result = await RunTask(() => _bridge.UpdateInbox());
-            return result;
+            return await RunTask(() => _bridge.UpdateInbox());
         }
 
         private async void UpdateFromWebsocket(WebSocketController websocket, byte[] message) {
@@ -394,40 +393,33 @@ namespace Desktop {
         }
         
         public string GetLinkedAccountInitializationData(bool clear) {
-            var result = _bridge.GetLinkedAccountInitializationData(clear);
-            return result;
+            return _bridge.GetLinkedAccountInitializationData(clear);
         }
 
 
         public string GetCompanyName() {
-            var result = _bridge.GetCompanyName();
-            return result;
+            return _bridge.GetCompanyName();
         }
 
         public string GetCompanyId() {
-            var result = _bridge.GetCompanyId();
-            return result;
+            return _bridge.GetCompanyId();
         }
 
 
         public bool HasUnseenSignals() {
-            var result = _bridge.HasUnseenSignals();
-            return result;
+            return _bridge.HasUnseenSignals();
         }
 
         public bool ShouldOpenObjectInMole(string objectId) {
-            var result = _bridge.ShouldOpenObjectInMole(objectId);
-            return result;
+            return _bridge.ShouldOpenObjectInMole(objectId);
         }
 
         public bool ImportIsRestricted(string companyId) {
-            var result = _bridge.ImportIsRestricted(companyId);
-            return result;
+            return _bridge.ImportIsRestricted(companyId);
         }
 
         public bool ExportIsRestricted(string companyId) {
-            var result = _bridge.ExportIsRestricted(companyId);
-            return result;
+            return _bridge.ExportIsRestricted(companyId);
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Desktop
                 newBrowserRef.LoadError += (sender, e) =>
                 {
                     string message = Localization._("We encountered an unexpected error. There may be a problem with your network connection, or there may be a temporary error with the service.");
-                    DialogResult result = MessageBox.Show(browser.FindForm(), message, Localization._("Service Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(browser.FindForm(), message, Localization._("Service Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 };
 
                 newBrowserRef.Size = new Size(width, height);

@@ -57,7 +57,7 @@ namespace Desktop
                 var uri = new System.Uri(_url);
                 var origin = uri.Scheme + "://" + uri.Host + ":" + uri.Port;
                 socket.Origin = origin;
-                ((WebSocketSharp.Net.SslConfiguration) socket.SslConfiguration).EnabledSslProtocols = SslProtocols.Tls11 | SslProtocols.Tls12;
+                socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls11 | SslProtocols.Tls12;
                 ConfigureProxy(socket, _url);
                 socket.CustomHeaders = _headers;
                 socket.OnOpen += OnOpened;
