@@ -417,7 +417,7 @@ namespace Desktop {
                 User32.SetForegroundWindow(activeWindowOnThread.Handle);
             }
             else {
-                activeWindowOnThread = NewWindowForSyncer(GetSyncerForUserId(userId), threadId, secretPath, false, false, false, null);
+                NewWindowForSyncer(GetSyncerForUserId(userId), threadId, secretPath, false, false, false, null);
             }
         }
 
@@ -486,7 +486,7 @@ namespace Desktop {
                 }
                 else {
                     // A multi-account ID is set only when none is set yet.
-                    if (multiAccountIdToSet != null && !(Accounts.Instance.MultiAccountId != null)) {
+                    if (multiAccountIdToSet != null && Accounts.Instance.MultiAccountId == null) {
                         Accounts.Instance.SetMultiAccountId(multiAccountIdToSet);
                     }
                     ShowLogin(email, companyId);
@@ -1137,8 +1137,7 @@ namespace Desktop {
                     }
                 }
             } catch (Exception ex) {
-                Logging.NonFatalException ex2 = new NonFatalSquirrelException(ex);
-                Logging.Exception(ex2);
+                Logging.Exception(new NonFatalSquirrelException(ex));
                 return AppUpdateResult.Error;
             } finally {
                 _autoUpdateRunning = false;
@@ -1513,9 +1512,8 @@ namespace Desktop {
                                 Logging.Error($"Could not remove shortcuts, is this a debug build? {ex}");
                             }
                             Registry.RemoveProgId();
-                            const int HWND_BROADCAST = 0xFFFF;
                             User32.PostMessage(
-                                    hWnd: (IntPtr) HWND_BROADCAST,
+                                    hWnd: (IntPtr) User32.HWND_BROADCAST,
                                     Win32.WM_EXIT_JALTETRA,
                                     wParam: IntPtr.Zero,
                                     lParam: IntPtr.Zero);
@@ -1549,7 +1547,7 @@ namespace Desktop {
             if (arbitraryUser == null || arbitraryUser.AuthToken == null) {
                 callback("Invalid auth token");
                 return;
-            };
+            }
 
             // The timestamp is written before the report is generated, so Main enables logging for
             // the next 10 minutes even if generation fails.
@@ -1623,7 +1621,7 @@ namespace Desktop {
             // imports them when it activates.
             if (!singleInstanceMutex.WaitOne(TimeSpan.Zero, exitContext: true)) {
                 User32.PostMessage(
-                        hWnd: (IntPtr) 0xFFFF,
+                        hWnd: (IntPtr) User32.HWND_BROADCAST,
                         Win32.WM_ACTIVATE_JALTETRA,
                         wParam: IntPtr.Zero,
                         lParam: IntPtr.Zero);
@@ -1749,7 +1747,7 @@ namespace Desktop {
             public bool CanExecute(object parameter) => true;
 
             public void Execute(object parameter) {
-                (Instance._taskbarIcon as FrameworkElement).ContextMenu.Visibility = Visibility.Hidden;
+                Instance._taskbarIcon.ContextMenu.Visibility = Visibility.Hidden;
                 Instance.Exit();
             }
 

@@ -128,13 +128,13 @@ namespace Desktop
     }
 
     /// <summary>
-    /// 0xFFFF is HWND_BROADCAST, so the message goes to every top-level window, including this
-    /// app's WinForms window that handles it.
+    /// The message goes to every top-level window, including this app's WinForms window that
+    /// handles it.
     /// </summary>
     void OnClick_WinFormsException(object sender, RoutedEventArgs e)
     {
       Win32.User32.PostMessage(
-        new IntPtr(0xFFFF),
+        new IntPtr(Win32.User32.HWND_BROADCAST),
         Win32.WM_CRASH_JALTETRA,
         IntPtr.Zero,
         IntPtr.Zero);

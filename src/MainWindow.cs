@@ -780,7 +780,7 @@ namespace Desktop
                 Size = size,
                 StartPosition = position,
                 Location = location
-            }); ;
+            });
         }
 
         private void UpdateWithHandlerChanges(string js)
@@ -996,10 +996,9 @@ namespace Desktop
                     submenu.MenuItems.Add(new MenuItem(@"-") { Tag = DisableSystemMenuTag });
                     foreach (MainWindow window in ApplicationController.OpenWindows)
                     {
-                        var win = window;
                         // A window without a title is listed under the "Updates" label.
                         var title = String.IsNullOrEmpty(window._windowTitle) ? Localization._("Updates [menu bar item]") : window._windowTitle;
-                        submenu.MenuItems.Add(new MenuItem(title, (object sender, EventArgs e) => { win.Activate(); }) { Checked = window == this, Tag = DisableSystemMenuTag });
+                        submenu.MenuItems.Add(new MenuItem(title, (object sender, EventArgs e) => { window.Activate(); }) { Checked = window == this, Tag = DisableSystemMenuTag });
                     }
                     break;
 
@@ -1449,15 +1448,14 @@ namespace Desktop
                         filter = "HTML Files (*.html)|*.html";
                     }
 
-                    SaveFileDialog saveFileDialog = new SaveFileDialog
+                    using (var dialog = new SaveFileDialog
                     {
                         Title = Localization._("Save the file"),
                         Filter = filter,
                         DefaultExt = filetype,
                         FileName = IoUtils.ValidFileName(title),
                         InitialDirectory = IoUtils.GetLastUserChosenDirectory(),
-                    };
-                    using (var dialog = saveFileDialog)
+                    })
                     {
                         if (dialog.ShowDialog(this) == DialogResult.OK)
                         {
@@ -1560,14 +1558,13 @@ namespace Desktop
                 var supportedExtensions = String.Join("; ", ApplicationController.ImportFileExtensions.Select(e => "*" + e));
                 var tableFilter = $"Supported Files (Quip)|{supportedExtensions}|All files (*.*)|*.*";
 
-                OpenFileDialog importDialog = new OpenFileDialog
+                using (var dialog = new OpenFileDialog
                 {
                     Title = Localization._("Choose a file"),
                     CheckFileExists = true,
                     Filter = tableFilter,
                     InitialDirectory = IoUtils.GetLastUserChosenDirectory()
-                };
-                using (var dialog = importDialog)
+                })
                 {
                     if (dialog.ShowDialog() == DialogResult.OK)
                     {
@@ -1770,7 +1767,7 @@ namespace Desktop
             if (hDevTools != IntPtr.Zero)
             {
                 // Window goes in front of the main window, resizes to be half the height of the main window, and flush to the bottom.
-                User32.SetWindowPos(hDevTools, IntPtr.Zero, Bounds.X - 8, Bounds.Y + Bounds.Height / 2, Bounds.Width + 17, Bounds.Height / 2 + 8, 4u);
+                User32.SetWindowPos(hDevTools, IntPtr.Zero, Bounds.X - 8, Bounds.Y + Bounds.Height / 2, Bounds.Width + 17, Bounds.Height / 2 + 8, (uint)User32.SWP.NOZORDER);
             }
             else
             {

@@ -8,7 +8,6 @@ using Desktop.Properties;
 using MahApps.Metro.Controls;
 using CefSharp;
 using CefSharp.WinForms;
-using Arrangement = System.Windows.Controls.Dock;
 using Screen = System.Windows.Forms.Screen;
 
 namespace Desktop {
@@ -114,10 +113,8 @@ namespace Desktop {
             // Only Ctrl on its own matches. Ctrl+Shift or Ctrl+Alt combinations fall through and
             // return false.
             if (modifiers == CefEventFlags.ControlDown) {
-                // Equals the Keys.Control flag, so for example Ctrl+W is looked up as Keys.Control
-                // | Keys.W.
-                var ctrlModifier = 0x20000;
-                if (_keyboardShortcuts.TryGetValue((System.Windows.Forms.Keys)(ctrlModifier | windowsKeyCode), out KeyboardShortcutHandler commandHandler)) {
+                // For example Ctrl+W is looked up as Keys.Control | Keys.W.
+                if (_keyboardShortcuts.TryGetValue(System.Windows.Forms.Keys.Control | (System.Windows.Forms.Keys)windowsKeyCode, out KeyboardShortcutHandler commandHandler)) {
                     _lastKeyboardShortcut = DateTime.Now;
                     // Returns true once the handler is queued; the handler itself runs later on
                     // the form's thread.

@@ -161,6 +161,7 @@ namespace Desktop
         public static class User32
         {
             public const uint SW_SHOWMAXIMIZED = 3;
+            public const int HWND_BROADCAST = 0xFFFF;
 
             public const uint TME_LEAVE = 0x00000002;
             public const uint TME_NONCLIENT = 0x00000010;
