@@ -1556,13 +1556,13 @@ namespace Desktop
                 // Each extension gets a "*" prefix and a "; " separator. Example: ".docx" and
                 // ".xlsx" become "*.docx; *.xlsx".
                 var supportedExtensions = String.Join("; ", ApplicationController.ImportFileExtensions.Select(e => "*" + e));
-                var tableFilter = $"Supported Files (Quip)|{supportedExtensions}|All files (*.*)|*.*";
+                var filter = $"Supported Files (Quip)|{supportedExtensions}|All files (*.*)|*.*";
 
                 using (var dialog = new OpenFileDialog
                 {
                     Title = Localization._("Choose a file"),
                     CheckFileExists = true,
-                    Filter = tableFilter,
+                    Filter = filter,
                     InitialDirectory = IoUtils.GetLastUserChosenDirectory()
                 })
                 {

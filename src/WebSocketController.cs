@@ -274,7 +274,7 @@ namespace Desktop
             });
         }
 
-        ///* Start the WebSocket from a fresh state. */
+        /* Start the WebSocket from a fresh state. */
         public void Connect()
         {
             _paused = false;
